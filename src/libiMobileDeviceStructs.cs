@@ -1,0 +1,93 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace Velsavel.Windows.iOS {
+	/// <summary>
+	/// Signature must match the native callback: the event is passed by value and args is the user
+	/// data pointer given at subscribe time.
+	/// </summary>
+	internal delegate void ideviceEventCallback (idevice_event_t ev, IntPtr args);
+	
+	//Delegate definition
+	internal delegate void ideviceEventDelegate (idevice_event_t ev, IntPtr args);
+
+	/// <summary>
+	/// Values start at 1 to match the native numbering; REMOVE follows as 2.
+	/// </summary>
+	internal enum idevice_event_type : int
+	{
+		IDEVICE_DEVICE_ADD = 1,
+		IDEVICE_DEVICE_REMOVE,
+	}
+
+	public enum iOSDeviceEventType
+	{
+		Add,
+		Remove
+	}
+
+	/// <summary>
+	/// Field order and types must match the native event struct, because it is marshalled by
+	/// layout.
+	/// </summary>
+	internal struct idevice_event_t
+	{
+		public idevice_event_type event_type;
+		[MarshalAs(UnmanagedType.LPStr)] public String udid;
+		public int conn_type;
+	}
+
+	internal enum afc_file_mode_t : int
+	{
+		/// <summary>
+		/// Each mode mirrors the fopen mode and open flags in its comment; values start at 1, so
+		/// zero is not a valid mode.
+		/// </summary>
+		AFC_FOPEN_RDONLY = 1,	//r   O_RDONLY
+		AFC_FOPEN_RW = 2,	//r+  O_RDWR   | O_CREAT
+		AFC_FOPEN_WRONLY = 3,	//w   O_WRONLY | O_CREAT  | O_TRUNC
+		AFC_FOPEN_WR = 4,	//w+  O_RDWR   | O_CREAT  | O_TRUNC
+		AFC_FOPEN_APPEND = 5,	//a   O_WRONLY | O_APPEND | O_CREAT
+		AFC_FOPEN_RDAPPEND = 6	//a+  O_RDWR   | O_APPEND | O_CREAT
+	}
+
+	internal enum afc_lock_op_t : int
+	{
+		/// <summary>
+		/// Each operation includes 4, the non-blocking flag, so a lock request returns at once
+		/// instead of waiting.
+		/// </summary>
+		AFC_LOCK_SH = 1 | 4,  /* shared lock */
+		AFC_LOCK_EX = 2 | 4,  /* exclusive lock */
+		AFC_LOCK_UN = 8 | 4   /* unlock */
+	}
+
+	internal enum afc_link_type_t : int
+	{
+		AFC_HARDLINK = 1,
+		AFC_SYMLINK = 2
+	}
+		
+	/// <summary>
+	/// Zero is success and every failure is negative, so a result of zero or above means the call
+	/// succeeded.
+	/// </summary>
+	internal enum house_arrest_error_t : int
+	{
+		HOUSE_ARREST_E_SUCCESS = 0,
+		HOUSE_ARREST_E_INVALID_ARG = -1,
+		HOUSE_ARREST_E_PLIST_ERROR = -2,
+		HOUSE_ARREST_E_CONN_FAILED = -3,
+		HOUSE_ARREST_E_INVALID_MODE = -4,
+		HOUSE_ARREST_E_UNKNOWN_ERROR = -256
+	}
+	
+	public enum iOSExceptionErrorSource {
+		Lockdown,
+		iDevice,
+		AFC,
+		Other
+	}
+	
+	public delegate void iOSDeviceExceptionHandlerFunc(Exception ex);
+}
