@@ -22,8 +22,8 @@ namespace Velsavel.Windows.iOS {
 
 	public enum iOSDeviceEventType
 	{
-		Add,
-		Remove
+		DeviceAdded,
+		DeviceRemoved
 	}
 
 	/// <summary>
@@ -80,6 +80,49 @@ namespace Velsavel.Windows.iOS {
 		HOUSE_ARREST_E_CONN_FAILED = -3,
 		HOUSE_ARREST_E_INVALID_MODE = -4,
 		HOUSE_ARREST_E_UNKNOWN_ERROR = -256
+	}
+
+	internal enum idevice_error_t : int
+	{
+		IDEVICE_E_SUCCESS = 0,
+		IDEVICE_E_INVALID_ARG = -1,
+		IDEVICE_E_UNKNOWN_ERROR = -2,
+		IDEVICE_E_NO_DEVICE = -3
+	}
+
+	internal enum lockdownd_error_t : int
+	{
+		LOCKDOWN_E_SUCCESS = 0,
+		LOCKDOWN_E_INVALID_ARG = -1,
+		LOCKDOWN_E_PASSWORD_PROTECTED = -17,
+		LOCKDOWN_E_PAIRING_DIALOG_RESPONSE_PENDING = -19,
+		LOCKDOWN_E_INVALID_SERVICE = -27,
+		LOCKDOWN_E_UNKNOWN_ERROR = -256
+	}
+
+	internal enum afc_error_t : int
+	{
+		AFC_E_SUCCESS = 0,
+		AFC_E_UNKNOWN_ERROR = 1,
+		AFC_E_INVALID_ARG = 7,
+		AFC_E_OBJECT_NOT_FOUND = 8,
+		AFC_E_OBJECT_IS_DIR = 9,
+		AFC_E_IO_ERROR = 20
+	}
+
+	internal enum plist_type : int
+	{
+		PLIST_BOOLEAN = 0,
+		PLIST_UINT,
+		PLIST_REAL,
+		PLIST_STRING,
+		PLIST_ARRAY,
+		PLIST_DICT,
+		PLIST_DATE,
+		PLIST_DATA,
+		PLIST_KEY,
+		PLIST_UID,
+		PLIST_NONE
 	}
 	
 	public enum iOSExceptionErrorSource {
