@@ -86,19 +86,12 @@ namespace Velsavel.Windows.iOS
 
         public override long Seek(long offset, SeekOrigin origin)
         {
-            
-            if (origin==SeekOrigin.Begin)
-            {
-                libiMobileDevice.afc_file_seek(this._afcClient, this._handle, offset, (int)SeekOrigin.Begin);
-            }
-            else if(origin == SeekOrigin.End)
-            {
-                // The seek origin passed here is the file length, not a whence code.
-                libiMobileDevice.afc_file_seek(this._afcClient, this._handle, offset, (int)this._length);
-            }
+            // SeekOrigin's members have the native whence codes' numbers: SEEK_SET 0, SEEK_CUR 1,
+            // SEEK_END 2.
+            libiMobileDevice.afc_file_seek(this._afcClient, this._handle, offset, (int)origin);
 
-            // Returns the requested offset, not the position the device reports.
-            return offset;
+            // The new position, as the device reports it.
+            return this.Position;
         }
 
         public override void SetLength(long value)
@@ -125,9 +118,11 @@ namespace Velsavel.Windows.iOS
             uint byteswritten;
             uint requestbytes = (uint)count;
 
-            // The result code and byte count are ignored, so a short or failed write raises
-            // nothing.
-            libiMobileDevice.afc_file_write(this._afcClient, this._handle, tmpBuffer, requestbytes, out byteswritten);
+            afc_error_t E = libiMobileDevice.afc_file_write(this._afcClient, this._handle, tmpBuffer, requestbytes, out byteswritten);
+            if (E != afc_error_t.AFC_E_SUCCESS)
+            {
+                throw new iOSException("AFC write failed with code {0}", E);
+            }
         }
 
         public override bool CanRead

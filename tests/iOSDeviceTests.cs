@@ -167,5 +167,35 @@ namespace Velsavel.Windows.iOS.Tests
                     Assert.Equal("NEWlo", ReadString(stream, 10));
             }
         }
+
+        [Fact]
+        public void Seek_FromEachOriginLandsWhereAStreamWould()
+        {
+            using (var app = OpenApp())
+            using (var stream = app.OpenFile("/Documents/a.txt"))
+            {
+                Assert.Equal(7, stream.Seek(-3, SeekOrigin.End));
+                Assert.Equal("789", ReadString(stream, 3));
+                Assert.Equal(6, stream.Seek(-4, SeekOrigin.Current));
+                Assert.Equal("6", ReadString(stream, 1));
+                stream.Position = 2;
+                Assert.Equal("2", ReadString(stream, 1));
+                Assert.Equal(3, stream.Position);
+            }
+        }
+
+        [Fact]
+        public void Write_ThatFailsOnTheDeviceIsReported()
+        {
+            using (var app = OpenApp())
+            {
+                File.CreateSymbolicLink(Path.Combine(Root, Udid('a'), "apps", AppId, "Documents", "full"), "/dev/full");
+                using (var stream = app.OpenFile("/Documents/full"))
+                {
+                    var failed = Assert.Throws<iOSException>(() => stream.Write(new byte[] { 1 }, 0, 1));
+                    Assert.Contains("AFC_E_IO_ERROR", failed.Message);
+                }
+            }
+        }
     }
 }
