@@ -80,28 +80,41 @@ static int exists_in(const char *dir, const char *name)
 	return found;
 }
 
-/* The connected devices' udids as a NULL-terminated list; NULL when the folder is missing. */
-static char **scan_devices(int *count)
+/* The names in a folder that keep() accepts, as a NULL-terminated list; NULL when it can't be opened. */
+static char **list_dir(const char *dir, int (*keep)(const char *dir, const char *name), int *count)
 {
-	const char *root = devices_dir();
-	DIR *d = root ? opendir(root) : NULL;
+	DIR *d = dir ? opendir(dir) : NULL;
 	if (!d) return NULL;
 	char **list = calloc(1, sizeof(char *));
 	int n = 0;
 	struct dirent *e;
 	while ((e = readdir(d))) {
-		char *p = join(root, e->d_name);
-		if (is_udid(e->d_name) && is_dir(p)) {
-			list = realloc(list, (n + 2) * sizeof(char *));
-			list[n++] = strdup(e->d_name);
-			list[n] = NULL;
-		}
-		free(p);
+		if (!keep(dir, e->d_name)) continue;
+		list = realloc(list, (n + 2) * sizeof(char *));
+		list[n++] = strdup(e->d_name);
+		list[n] = NULL;
 	}
 	closedir(d);
-	*count = n;
+	if (count) *count = n;
 	return list;
 }
+
+static int is_device(const char *dir, const char *name)
+{
+	char *p = join(dir, name);
+	int device = is_udid(name) && is_dir(p);
+	free(p);
+	return device;
+}
+
+static int is_entry(const char *dir, const char *name)
+{
+	(void)dir;
+	return strcmp(name, ".") && strcmp(name, "..");
+}
+
+/* The connected devices' udids; NULL when the devices' folder is missing. */
+static char **scan_devices(int *count) { return list_dir(devices_dir(), is_device, count); }
 
 static void free_list(char **list)
 {
@@ -146,8 +159,7 @@ static void *watch(void *unused)
 		pthread_cond_timedwait(&watch_wake, &watch_lock, &t);
 		if (stopping) break;
 		pthread_mutex_unlock(&watch_lock);
-		int n;
-		char **now = scan_devices(&n);
+		char **now = scan_devices(NULL);
 		send_events(now, known, IDEVICE_DEVICE_REMOVE);
 		send_events(known, now, IDEVICE_DEVICE_ADD);
 		free_list(known);
@@ -208,11 +220,7 @@ int idevice_new(device_t **device, const char *udid)
 {
 	if (!device || !udid) return IDEVICE_E_INVALID_ARG;
 	*device = NULL;
-	int n;
-	char **list = scan_devices(&n);
-	int found = in_list(list, udid);
-	free_list(list);
-	if (!found) return IDEVICE_E_NO_DEVICE;
+	if (!devices_dir() || !is_device(devices_dir(), udid)) return IDEVICE_E_NO_DEVICE;
 	*device = malloc(sizeof(device_t));
 	(*device)->dir = join(devices_dir(), udid);
 	return IDEVICE_E_SUCCESS;
@@ -425,20 +433,9 @@ int afc_read_directory(afc_t *client, const char *path, char ***list)
 {
 	if (!client || !path || !list) return AFC_E_INVALID_ARG;
 	char *full = join(client->root, path);
-	DIR *d = opendir(full);
+	*list = list_dir(full, is_entry, NULL);
 	free(full);
-	if (!d) return errno_to_afc();
-	int n = 0;
-	*list = calloc(1, sizeof(char *));
-	struct dirent *e;
-	while ((e = readdir(d))) {
-		if (!strcmp(e->d_name, ".") || !strcmp(e->d_name, "..")) continue;
-		*list = realloc(*list, (n + 2) * sizeof(char *));
-		(*list)[n++] = strdup(e->d_name);
-		(*list)[n] = NULL;
-	}
-	closedir(d);
-	return AFC_E_SUCCESS;
+	return *list ? AFC_E_SUCCESS : errno_to_afc();
 }
 
 int afc_dictionary_free(char **dictionary)
