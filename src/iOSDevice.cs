@@ -251,6 +251,11 @@ namespace Velsavel.Windows.iOS
                 {
                     ReportException(iex);
                 }
+                catch (Exception ex)
+                {
+                    // A subscriber's own exception goes to the handler too; none may reach native code.
+                    ReportException(ex);
+                }
             }
         }
         /// <summary>

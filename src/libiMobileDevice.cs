@@ -216,7 +216,12 @@ namespace Velsavel.Windows.iOS {
 			}
 			// Handlers are optional; an event with no subscriber is dropped.
 			if (HandleDeviceEvent != null) {
-				HandleDeviceEvent(ev, args);
+				try {
+					HandleDeviceEvent(ev, args);
+				} catch {
+					// An exception thrown back into native code ends the process; one that the
+					// exception handler itself threw has nowhere else to go.
+				}
 			}
 		}
 		

@@ -63,6 +63,12 @@ namespace Velsavel.Windows.iOS.Tests
             return iOSDevice.DiscoverDevices().Single().OpenApp(AppId);
         }
 
+        async Task WaitForReport(string ending)
+        {
+            for (int i = 0; i < 100 && !Reported().Any(ex => ex.Message.EndsWith(ending)); i++)
+                await Task.Delay(100);
+        }
+
         static string ReadString(Stream stream, int count)
         {
             var buffer = new byte[count];
@@ -99,7 +105,9 @@ namespace Velsavel.Windows.iOS.Tests
         {
             var arrived = new TaskCompletionSource<iOSDeviceEventArgs>();
             EventHandler<iOSDeviceEventArgs> handler = (s, e) => arrived.TrySetResult(e);
+            EventHandler<iOSDeviceEventArgs> failing = (s, e) => throw new InvalidOperationException("subscriber failed");
             iOSDevice.DeviceAddRemove += handler;
+            iOSDevice.DeviceAddRemove += failing;
             try
             {
                 MakeDevice('d', "New iPhone");
@@ -109,14 +117,24 @@ namespace Velsavel.Windows.iOS.Tests
                 Assert.Equal("New iPhone", added.Device.DeviceName);
 
                 Directory.Delete(Path.Combine(Root, Udid('d')), true);
-                for (int i = 0; i < 100 && !Reported().Any(ex => ex.Message.Contains("IDEVICE_DEVICE_REMOVE")); i++)
-                    await Task.Delay(100);
+                await WaitForReport("IDEVICE_DEVICE_REMOVE for " + Udid('d'));
                 Assert.Contains(Reported(), ex => ex.Message == "libiMobileDevicedeviceEventCallback event IDEVICE_DEVICE_ADD for " + Udid('d'));
                 Assert.Contains(Reported(), ex => ex.Message == "libiMobileDevicedeviceEventCallback event IDEVICE_DEVICE_REMOVE for " + Udid('d'));
+                // A subscriber that throws is reported and kept out of native code.
+                Assert.Contains(Reported(), ex => ex.Message == "subscriber failed");
+
+                // A handler that throws on the event thread leaves the process and later events alone.
+                iOSDevice.ExceptionHandler = ex => { lock (reported) reported.Add(ex); throw new InvalidOperationException(); };
+                MakeDevice('e', "Other iPhone");
+                await WaitForReport("IDEVICE_DEVICE_ADD for " + Udid('e'));
+                Directory.Delete(Path.Combine(Root, Udid('e')), true);
+                await WaitForReport("IDEVICE_DEVICE_REMOVE for " + Udid('e'));
+                Assert.Contains(Reported(), ex => ex.Message.EndsWith("IDEVICE_DEVICE_REMOVE for " + Udid('e')));
             }
             finally
             {
                 iOSDevice.DeviceAddRemove -= handler;
+                iOSDevice.DeviceAddRemove -= failing;
             }
         }
 
