@@ -185,6 +185,11 @@ namespace Velsavel.Windows.iOS
                     bytesToRead = bufferSize;
                 }
                 numBytesRead = this.Read(buffer, 0, bytesToRead);
+                if (numBytesRead == 0)
+                {
+                    // The file ended before the length at open time, e.g. it shrank on the device.
+                    break;
+                }
                 bytesCopied += numBytesRead;
 
                 destination.Write(buffer, 0, numBytesRead);

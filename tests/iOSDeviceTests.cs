@@ -169,6 +169,14 @@ namespace Velsavel.Windows.iOS.Tests
                     Assert.Equal(4, stream.Read(buffer, 2, 4));
                     Assert.Equal("\0\00123", Encoding.ASCII.GetString(buffer));
                 }
+                using (var stream = app.OpenFile("/Documents/a.txt"))
+                {
+                    // The document shrinks on the device after it was opened.
+                    File.WriteAllText(Path.Combine(Root, Udid('a'), "apps", AppId, "Documents", "a.txt"), "012");
+                    var copy = new MemoryStream();
+                    Assert.True(Task.Run(() => stream.CopyTo(copy, 4)).Wait(TimeSpan.FromSeconds(10)));
+                    Assert.Equal("012", Encoding.ASCII.GetString(copy.ToArray()));
+                }
                 var refused = Assert.Throws<iOSException>(() => app.OpenFile("/Documents/missing.txt"));
                 Assert.Contains("AFC_E_OBJECT_NOT_FOUND", refused.Message);
             }
