@@ -175,10 +175,12 @@ namespace Velsavel.Windows.iOS
             if (this.afcClient != IntPtr.Zero)
             {
                 libiMobileDevice.afc_client_free(this.afcClient);
+                this.afcClient = IntPtr.Zero;
             }
             if (this.houseArrestClient != IntPtr.Zero)
             {
                 libiMobileDevice.house_arrest_client_free(this.houseArrestClient);
+                this.houseArrestClient = IntPtr.Zero;
             }
         }
     }

@@ -145,7 +145,10 @@ namespace Velsavel.Windows.iOS.Tests
             var device = iOSDevice.DiscoverDevices().Single();
 
             using (var app = device.OpenApp(AppId))
+            {
                 Assert.Equal(new[] { "/Documents/a.txt", "/Documents/b.txt" }, app.ListDocuments().OrderBy(p => p));
+                app.Dispose(); // and again by using
+            }
 
             var refused = Assert.Throws<iOSException>(() => device.OpenApp("com.example.missing"));
             Assert.Contains("ApplicationLookupFailed", refused.Message);
