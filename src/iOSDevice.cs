@@ -125,8 +125,8 @@ namespace Velsavel.Windows.iOS
         }
 
         /// <summary>
-        /// The service descriptor is started once and cached; each OpenApp reuses it for a new
-        /// client.
+        /// Starts the service when no descriptor is held; OpenApp releases it after its one
+        /// connection, since a started service takes only one.
         /// </summary>
         private IntPtr GetHouseArrestService()
         {
@@ -166,6 +166,8 @@ namespace Velsavel.Windows.iOS
             IntPtr houseArrestClient = IntPtr.Zero;
             IntPtr houseArrestservice = this.GetHouseArrestService();
             house_arrest_error_t E = libiMobileDevice.house_arrest_client_new(this.device_handle, houseArrestservice, out houseArrestClient);
+            libiMobileDevice.lockdownd_service_descriptor_free(houseArrestservice);
+            this.housearrestservice = IntPtr.Zero;
             if (E != house_arrest_error_t.HOUSE_ARREST_E_SUCCESS)
             {
                 throw new iOSException("HouseArrest failed with code {0} for {1}", E, Uuid);

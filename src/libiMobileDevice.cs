@@ -63,6 +63,9 @@ namespace Velsavel.Windows.iOS {
 		public static extern lockdownd_error_t lockdownd_start_service(IntPtr client, [MarshalAs (UnmanagedType.LPStr)] string identifier, out IntPtr service);
 
 		[DllImport(DLLPath, CallingConvention = CallingConvention.Cdecl)]
+		public static extern lockdownd_error_t lockdownd_service_descriptor_free(IntPtr service);
+
+		[DllImport(DLLPath, CallingConvention = CallingConvention.Cdecl)]
 		public static extern lockdownd_error_t lockdownd_start_session(IntPtr client, string host_id, [MarshalAs (UnmanagedType.LPStr)] out string session_id, out int ssl_enabled);
 
 		[DllImport(DLLPath, CallingConvention = CallingConvention.Cdecl)]

@@ -25,7 +25,7 @@
 enum { IDEVICE_E_SUCCESS = 0, IDEVICE_E_INVALID_ARG = -1, IDEVICE_E_UNKNOWN_ERROR = -2, IDEVICE_E_NO_DEVICE = -3 };
 enum { LOCKDOWN_E_SUCCESS = 0, LOCKDOWN_E_INVALID_ARG = -1, LOCKDOWN_E_PASSWORD_PROTECTED = -17,
        LOCKDOWN_E_PAIRING_DIALOG_RESPONSE_PENDING = -19, LOCKDOWN_E_INVALID_SERVICE = -27, LOCKDOWN_E_UNKNOWN_ERROR = -256 };
-enum { HOUSE_ARREST_E_SUCCESS = 0, HOUSE_ARREST_E_INVALID_ARG = -1 };
+enum { HOUSE_ARREST_E_SUCCESS = 0, HOUSE_ARREST_E_INVALID_ARG = -1, HOUSE_ARREST_E_CONN_FAILED = -3 };
 enum { AFC_E_SUCCESS = 0, AFC_E_UNKNOWN_ERROR = 1, AFC_E_INVALID_ARG = 7, AFC_E_OBJECT_NOT_FOUND = 8,
        AFC_E_OBJECT_IS_DIR = 9, AFC_E_IO_ERROR = 20 };
 enum { IDEVICE_DEVICE_ADD = 1, IDEVICE_DEVICE_REMOVE = 2 };
@@ -43,7 +43,7 @@ typedef struct plist_node {
 } plist_node;
 
 typedef struct { char *dir; } device_t;                      /* idevice_t and lockdownd_client_t */
-typedef struct { const char *name; } service_t;              /* lockdownd_service_descriptor_t */
+typedef struct { const char *name; int connected; } service_t; /* lockdownd_service_descriptor_t */
 typedef struct { char *dir, *command, *appid, *root; } house_arrest_t;
 typedef struct { char *root; } afc_t;
 
@@ -340,18 +340,25 @@ int lockdownd_start_service(device_t *client, const char *identifier, service_t 
 	*service = NULL;
 	for (size_t i = 0; i < sizeof services / sizeof *services; i++) {
 		if (strcmp(services[i], identifier)) continue;
-		*service = malloc(sizeof(service_t));
+		*service = calloc(1, sizeof(service_t));
 		(*service)->name = services[i];
 		return LOCKDOWN_E_SUCCESS;
 	}
 	return LOCKDOWN_E_INVALID_SERVICE;
 }
 
-/* ---- house_arrest ---- */
+int lockdownd_service_descriptor_free(service_t *service)
+{
+	free(service);
+	return LOCKDOWN_E_SUCCESS;
+}
+
+/* ---- house_arrest: a started service takes one connection, as on a device ---- */
 
 int house_arrest_client_new(device_t *device, service_t *service, house_arrest_t **client)
 {
 	if (!device || !service || !client || strcmp(service->name, services[0])) return HOUSE_ARREST_E_INVALID_ARG;
+	if (service->connected++) return HOUSE_ARREST_E_CONN_FAILED;
 	*client = calloc(1, sizeof(house_arrest_t));
 	(*client)->dir = strdup(device->dir);
 	return HOUSE_ARREST_E_SUCCESS;
