@@ -228,14 +228,16 @@ namespace Velsavel.Windows.iOS
         private static void libiMobileDevicedeviceEventCallback(idevice_event_t e, IntPtr args)
         {
             ReportException(new iOSException("libiMobileDevicedeviceEventCallback event {0} for {1}", e.event_type, e.udid));
-            // Only arrivals are forwarded, so EventType here always becomes DeviceAdded.
-            if ((DeviceAddRemove != null) && (e.event_type == idevice_event_type.IDEVICE_DEVICE_ADD))
+            // Only arrivals are forwarded, so EventType here always becomes DeviceAdded. The
+            // subscribers are read once, as the last one may leave on another thread meanwhile.
+            EventHandler<iOSDeviceEventArgs> deviceAddRemove = DeviceAddRemove;
+            if ((deviceAddRemove != null) && (e.event_type == idevice_event_type.IDEVICE_DEVICE_ADD))
             {
                 try
                 {
                     // Building the device pairs with it here; pairing or passcode failures go to
                     // the handler instead of the event.
-                    DeviceAddRemove(null, new iOSDeviceEventArgs()
+                    deviceAddRemove(null, new iOSDeviceEventArgs()
                     {
                         Device = new iOSDevice(e.udid),
                         EventType = (e.event_type == idevice_event_type.IDEVICE_DEVICE_ADD ? iOSDeviceEventType.DeviceAdded : iOSDeviceEventType.DeviceRemoved)
