@@ -59,6 +59,7 @@ namespace Velsavel.Windows.iOS
             afc_error_t afcError = libiMobileDevice.afc_client_new_from_house_arrest_client(this.houseArrestClient, out this.afcClient);
             if (afcError != afc_error_t.AFC_E_SUCCESS)
             {
+                libiMobileDevice.plist_free(e);
                 throw new iOSException("AFC start failed with code {0} for appid {1}",afcError, this.AppId);                
 
             }
