@@ -50,11 +50,19 @@ namespace Velsavel.Windows.iOS
         }
 
         /// <summary>
-        /// Frees only lockdown and the device handle; there is no Dispose, so these stay alive
-        /// until collection.
+        /// Frees the service descriptors, lockdown and the device handle; there is no Dispose, so
+        /// these stay alive until collection.
         /// </summary>
         ~iOSDevice()
         {
+            if (this.housearrestservice != IntPtr.Zero)
+            {
+                libiMobileDevice.lockdownd_service_descriptor_free(this.housearrestservice);
+            }
+            if (this.afcservice != IntPtr.Zero)
+            {
+                libiMobileDevice.lockdownd_service_descriptor_free(this.afcservice);
+            }
             if (this.lockdownClient != IntPtr.Zero)
             {
                 libiMobileDevice.lockdownd_client_free(this.lockdownClient);
