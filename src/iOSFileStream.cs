@@ -136,7 +136,7 @@ namespace Velsavel.Windows.iOS
 
         public override bool CanTimeout
         {
-            get { return true; }
+            get { return false; }
         }
 
         public override bool CanWrite
