@@ -50,15 +50,12 @@ namespace Velsavel.Windows.iOS
         }
 
         /// <summary>
-        /// Frees the service descriptors, lockdown and the device handle; there is no Dispose, so
-        /// these stay alive until collection.
+        /// Frees the AFC service descriptor, lockdown and the device handle (OpenApp already
+        /// releases the house_arrest descriptor); there is no Dispose, so these stay alive until
+        /// collection.
         /// </summary>
         ~iOSDevice()
         {
-            if (this.housearrestservice != IntPtr.Zero)
-            {
-                libiMobileDevice.lockdownd_service_descriptor_free(this.housearrestservice);
-            }
             if (this.afcservice != IntPtr.Zero)
             {
                 libiMobileDevice.lockdownd_service_descriptor_free(this.afcservice);
