@@ -138,7 +138,7 @@ namespace Velsavel.Windows.iOS
             IntPtr lockdownClient = this.GetLockdownClient();
             if (this.housearrestservice == IntPtr.Zero)
             {
-                lockdownd_error_t E = libiMobileDevice.lockdownd_start_service(lockdownClient, "com.apple.mobile.house_arrest", out this.housearrestservice);
+                lockdownd_error_t E = libiMobileDevice.lockdownd_start_service(lockdownClient, libiMobileDevice.HOUSE_ARREST_SERVICE_NAME, out this.housearrestservice);
                 if (E != lockdownd_error_t.LOCKDOWN_E_SUCCESS)
                 {
                     throw new iOSException("Lockdown service start failed with code {0} for {1}", E, Uuid);
@@ -153,7 +153,7 @@ namespace Velsavel.Windows.iOS
             IntPtr lockdownClient = this.GetLockdownClient();
             if (this.afcservice == IntPtr.Zero)
             {
-                lockdownd_error_t E = libiMobileDevice.lockdownd_start_service(lockdownClient, "com.apple.afc", out this.afcservice);
+                lockdownd_error_t E = libiMobileDevice.lockdownd_start_service(lockdownClient, libiMobileDevice.AFC_SERVICE_NAME, out this.afcservice);
                 if (E != lockdownd_error_t.LOCKDOWN_E_SUCCESS)
                 {
                     throw new iOSException("Lockdown service start failed with code {0} for {1}", E, Uuid);
