@@ -169,9 +169,9 @@ namespace Velsavel.Windows.iOS
         public iOSHouseArrest OpenApp(string appId)
         {
             IntPtr houseArrestClient = IntPtr.Zero;
-            IntPtr houseArrestservice = this.GetHouseArrestService();
-            house_arrest_error_t E = libiMobileDevice.house_arrest_client_new(this.device_handle, houseArrestservice, out houseArrestClient);
-            libiMobileDevice.lockdownd_service_descriptor_free(houseArrestservice);
+            IntPtr houseArrestService = this.GetHouseArrestService();
+            house_arrest_error_t E = libiMobileDevice.house_arrest_client_new(this.device_handle, houseArrestService, out houseArrestClient);
+            libiMobileDevice.lockdownd_service_descriptor_free(houseArrestService);
             this.housearrestservice = IntPtr.Zero;
             if (E != house_arrest_error_t.HOUSE_ARREST_E_SUCCESS)
             {

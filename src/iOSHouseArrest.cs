@@ -25,7 +25,7 @@ namespace Velsavel.Windows.iOS
 
         private void Init()
         {
-            IntPtr e = IntPtr.Zero;
+            IntPtr result = IntPtr.Zero;
 
             // VendDocuments gives access to the app's Documents container; the AFC client built
             // below is bound to that container.
@@ -34,23 +34,23 @@ namespace Velsavel.Windows.iOS
             {
                 throw new iOSException("HouseArrest send command failed with code {0} for appid {1}", error, this.AppId);
             }
-            error = libiMobileDevice.house_arrest_get_result(this.houseArrestClient, out e);
+            error = libiMobileDevice.house_arrest_get_result(this.houseArrestClient, out result);
             if (error != house_arrest_error_t.HOUSE_ARREST_E_SUCCESS)
             {
                 throw new iOSException("HouseArrest send command failed with code {0} for appid {1}", error, this.AppId);
             }
             // A successful transport can still carry an "Error" key in the reply dict, which means
             // the app id was refused.
-            IntPtr errorResult = libiMobileDevice.plist_dict_get_item(e, "Error");
+            IntPtr errorResult = libiMobileDevice.plist_dict_get_item(result, "Error");
             if (errorResult != IntPtr.Zero)
             {
-                IntPtr error1ResultVal;
-                libiMobileDevice.plist_get_string_val(errorResult, out error1ResultVal);
-                string msg = Marshal.PtrToStringAnsi(error1ResultVal);
+                IntPtr errorMessagePtr;
+                libiMobileDevice.plist_get_string_val(errorResult, out errorMessagePtr);
+                string msg = Marshal.PtrToStringAnsi(errorMessagePtr);
                 // Both the item and its parent dict are freed here because the throw skips the
                 // free at the end of Init.
                 libiMobileDevice.plist_free(errorResult);
-                libiMobileDevice.plist_free(e);
+                libiMobileDevice.plist_free(result);
                 throw new iOSException("HouseArrest VendDocuments command failed with an error for appid {0}, message: {1}",this.AppId, msg);
             }
 
@@ -59,11 +59,11 @@ namespace Velsavel.Windows.iOS
             afc_error_t afcError = libiMobileDevice.afc_client_new_from_house_arrest_client(this.houseArrestClient, out this.afcClient);
             if (afcError != afc_error_t.AFC_E_SUCCESS)
             {
-                libiMobileDevice.plist_free(e);
+                libiMobileDevice.plist_free(result);
                 throw new iOSException("AFC start failed with code {0} for appid {1}",afcError, this.AppId);                
 
             }
-            libiMobileDevice.plist_free(e);
+            libiMobileDevice.plist_free(result);
 
         }
 
@@ -74,9 +74,9 @@ namespace Velsavel.Windows.iOS
         public IEnumerable<string> ListDocuments()
         {
             const string rootDir = "/Documents";
-            List<string> files = new System.Collections.Generic.List<string>();
-            IntPtr f;
-            afc_error_t afcError = libiMobileDevice.afc_read_directory(this.afcClient, rootDir, out f);
+            List<string> files = new List<string>();
+            IntPtr directoryList;
+            afc_error_t afcError = libiMobileDevice.afc_read_directory(this.afcClient, rootDir, out directoryList);
 
             if (afcError != afc_error_t.AFC_E_SUCCESS)
             {
@@ -86,7 +86,7 @@ namespace Velsavel.Windows.iOS
             int i = 0;
             // The result is a null-terminated array of C string pointers, so the walk stops at the
             // first zero slot rather than at a count.
-            while ((FilenamePtr = (IntPtr)Marshal.PtrToStructure(f + IntPtr.Size * i, typeof(IntPtr))) != IntPtr.Zero)
+            while ((FilenamePtr = (IntPtr)Marshal.PtrToStructure(directoryList + IntPtr.Size * i, typeof(IntPtr))) != IntPtr.Zero)
             {
                 
                 string fileName = Marshal.PtrToStringAnsi(FilenamePtr);
@@ -95,7 +95,7 @@ namespace Velsavel.Windows.iOS
                 i++;
             }
             
-            afcError = libiMobileDevice.afc_dictionary_free(f);
+            afcError = libiMobileDevice.afc_dictionary_free(directoryList);
             if (afcError != afc_error_t.AFC_E_SUCCESS)
             {
                 throw new iOSException("AFC failed to free dirinfo with code {0} for appid {1}", afcError, this.AppId);
