@@ -30,7 +30,6 @@ namespace Velsavel.Windows.iOS
         private IntPtr device_handle = IntPtr.Zero;
         private IntPtr connection_handle = IntPtr.Zero;
         private IntPtr lockdownClient = IntPtr.Zero;
-        private IntPtr housearrestservice = IntPtr.Zero;
         private IntPtr afcservice = IntPtr.Zero;
 
         /// <summary>
@@ -130,22 +129,20 @@ namespace Velsavel.Windows.iOS
         }
 
         /// <summary>
-        /// Starts the service when no descriptor is held; OpenApp releases it after its one
-        /// connection, since a started service takes only one.
+        /// Starts the service anew on each call, since a started service takes only one
+        /// connection; OpenApp releases the descriptor after it.
         /// </summary>
         private IntPtr GetHouseArrestService()
         {
             IntPtr lockdownClient = this.GetLockdownClient();
-            if (this.housearrestservice == IntPtr.Zero)
+            IntPtr houseArrestService;
+            lockdownd_error_t E = libiMobileDevice.lockdownd_start_service(lockdownClient, libiMobileDevice.HOUSE_ARREST_SERVICE_NAME, out houseArrestService);
+            if (E != lockdownd_error_t.LOCKDOWN_E_SUCCESS)
             {
-                lockdownd_error_t E = libiMobileDevice.lockdownd_start_service(lockdownClient, libiMobileDevice.HOUSE_ARREST_SERVICE_NAME, out this.housearrestservice);
-                if (E != lockdownd_error_t.LOCKDOWN_E_SUCCESS)
-                {
-                    throw new iOSException("Lockdown service start failed with code {0} for {1}", E, Uuid);
-                }
+                throw new iOSException("Lockdown service start failed with code {0} for {1}", E, Uuid);
             }
             
-            return this.housearrestservice;
+            return houseArrestService;
         }
 
         private IntPtr GetAFCService()
@@ -172,7 +169,6 @@ namespace Velsavel.Windows.iOS
             IntPtr houseArrestService = this.GetHouseArrestService();
             house_arrest_error_t E = libiMobileDevice.house_arrest_client_new(this.device_handle, houseArrestService, out houseArrestClient);
             libiMobileDevice.lockdownd_service_descriptor_free(houseArrestService);
-            this.housearrestservice = IntPtr.Zero;
             if (E != house_arrest_error_t.HOUSE_ARREST_E_SUCCESS)
             {
                 throw new iOSException("HouseArrest failed with code {0} for {1}", E, Uuid);
